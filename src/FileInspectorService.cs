@@ -1,0 +1,156 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceProcess;
+using System.Threading;
+
+namespace FileInspector
+{
+    /// <summary>
+    /// Watches the configured folders, processes new files with a matching extension, and deletes
+    /// any other file that is created or renamed in them.
+    /// </summary>
+    public class FileInspectorService : ServiceBase
+    {
+        private IContainer components;
+
+        public FileInspectorService()
+        {
+            this.InitializeComponent();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            Global.WriteLog(string.Format("Service Start @ {0}", (DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss"))));
+            try
+            {
+                // The watchers are not stored in fields. Nothing here disposes them or turns off
+                // their events when the service stops.
+                foreach (string path in Global.DirectoryToWatch())
+                {
+                    if (Directory.Exists(path))
+                    {
+                        FileSystemWatcher fileSystemWatcher = new FileSystemWatcher();
+                        fileSystemWatcher.Path = path;
+                        fileSystemWatcher.Filter = "*.*";
+                        // Subfolders are watched too, so a file moved into an archive folder under
+                        // the watched folder would raise another event.
+                        fileSystemWatcher.IncludeSubdirectories = true;
+                        fileSystemWatcher.NotifyFilter = NotifyFilters.DirectoryName | NotifyFilters.FileName | NotifyFilters.LastWrite;
+                        fileSystemWatcher.Created += new FileSystemEventHandler(this.fileSysetmWatcher_created);
+                        fileSystemWatcher.Deleted += new FileSystemEventHandler(this.fileSysetmWatcher_deleted);
+                        fileSystemWatcher.Renamed += new RenamedEventHandler(this.fileSysetmWatcher_Renamed);
+                        fileSystemWatcher.Changed += new FileSystemEventHandler(this.fileSysetmWatcher_Changed);
+                        fileSystemWatcher.EnableRaisingEvents = true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Global.WriteLog("Error: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Not called by the code shown.
+        /// </summary>
+        private void checkPerformance()
+        {
+            PerformanceCounter performanceCounter = new PerformanceCounter();
+            performanceCounter.CategoryName = "Processor";
+            performanceCounter.CounterName = "% Processor Time";
+            performanceCounter.InstanceName = "_Total";
+            PerformanceCounter performanceCounter1 = new PerformanceCounter("Memory", "Available MBytes");
+            string str1 = performanceCounter.NextValue() + "%";
+            string str2 = performanceCounter1.NextValue() + "MB";
+            Global.WriteLog("Cpu Uses " + str1 + "\nMemory Uses  " + str2);
+        }
+
+        /// <summary>
+        /// Runs on a watcher thread for each new file. The file may still be in the middle of being
+        /// written, in which case the parser can fail to open it.
+        /// </summary>
+        private void fileSysetmWatcher_created(object sender, FileSystemEventArgs e)
+        {
+            Global.WriteLog(string.Format("Converting New File {0} at {1}", e.FullPath, (DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss"))));
+            if (Global.GetFileExtention(e.FullPath))
+            {
+                try
+                {
+                    Global.processCSV(e.FullPath);
+                }
+                catch (Exception ex)
+                {
+                    Global.WriteLog(ex.Message);
+                }
+            }
+            else
+            {
+                try
+                {
+                    // The delay gives the writer time to release the file before it is deleted.
+                    Thread.Sleep(1000);
+                    System.IO.File.Delete(e.FullPath);
+                    Global.WriteLog( $"New File {DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss")} Deleted On {e.FullPath} ");
+                }
+                catch (Exception ex)
+                {
+                    Global.WriteLog( $"Error On File {DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss")} Deletion On {e.FullPath} :: {ex.Message} ");
+                }
+            }
+        }
+
+        private void fileSysetmWatcher_deleted(object sender, FileSystemEventArgs e)
+        {
+            Global.WriteLog("deleted: " + e.FullPath);
+        }
+
+        private void fileSysetmWatcher_Changed(object sender, FileSystemEventArgs e)
+        {
+            // Only logs the change. Changes to a file do not cause it to be processed again.
+            if (!Global.GetFileExtention(e.FullPath))
+                return;
+            Global.WriteLog(string.Concat(e.ChangeType, ": ", e.FullPath));
+        }
+
+        private void fileSysetmWatcher_Renamed(object sender, RenamedEventArgs e)
+        {
+            try
+            {
+                // A file renamed to a matching extension is only logged, not processed. A file
+                // renamed to any other extension is deleted.
+                if (!Global.GetFileExtention(e.FullPath))
+                {
+                    Thread.Sleep(500);
+                    System.IO.File.Delete(e.FullPath);
+                    Global.WriteLog( $"Renaming File {DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss")} Deleted file Name {e.FullPath} ");
+                }
+                else
+                    Global.WriteLog( $"Renaming File {DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss")} New Name  On {e.FullPath} ");
+            }
+            catch (Exception ex)
+            {
+                Global.WriteLog( $"Error On File {DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss")} Renaming On {e.FullPath} :: {ex.Message} ");
+            }
+        }
+
+        protected override void OnStop()
+        {
+            Global.WriteLog(string.Format("Service Stop At {0}", (DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss"))));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && this.components != null)
+                this.components.Dispose();
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.ServiceName = "FileInspectorService";
+        }
+    }
+}
