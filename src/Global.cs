@@ -29,6 +29,8 @@ namespace FileInspector
         private static string synckey;
         private static string isdebug;
         private static string usedelta;
+        private static string serviceurl;
+        private static readonly object logLock = new object();
 
         static Global()
         {
@@ -68,9 +70,14 @@ namespace FileInspector
             string fn = dt.ToString("dd_MMM_yy") + "_" + ".txt";
             // The file is opened in append mode and closed on every call. An exception from Write
             // leaves the writer unclosed until it is collected.
-            StreamWriter sw = new StreamWriter(output + fn, true);
-            sw.WriteLine(DateTime.Now + ": " + Message);
-            sw.Close();
+            // Watcher events can arrive on several threads at once, and a second writer opening
+            // the file meanwhile would fail with a sharing violation.
+            lock (logLock)
+            {
+                StreamWriter sw = new StreamWriter(output + fn, true);
+                sw.WriteLine(DateTime.Now + ": " + Message);
+                sw.Close();
+            }
         }
 
         /// <summary>
@@ -154,6 +161,7 @@ namespace FileInspector
             doc = new XmlDocument();
             doc.Load(Path.Combine(Directory.GetParent(System.Reflection.Assembly.GetExecutingAssembly().Location).FullName, "setting.xml"));
             isRT = doc.SelectSingleNode("/root/ProcessRealtime/value").InnerText;
+            serviceurl = doc.SelectSingleNode("/root/ServiceURL/value").InnerText;
             if (isRT == "1")
             {
                 UploadFileToRemoteLocation(FPath);
@@ -175,7 +183,7 @@ namespace FileInspector
                 usedelta = doc.SelectSingleNode("/root/UseDelta/value").InnerText;
                 foldertoarchive = doc.SelectSingleNode("/root/ArchiveFilePath/value").InnerText;
                 //Error uri
-                errOrgURI = "https://api.syncplatform.example/v1/" + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/error";
+                errOrgURI = serviceurl + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/error";
 
                 // Neither branch runs when UseDelta is anything other than "1" or "0". The file is
                 // then neither processed nor archived.
@@ -299,11 +307,11 @@ namespace FileInspector
 
                                 if (isdebug.ToString() == "1")
                                 {
-                                    pushurl = "https://api.syncplatform.example/v1/" + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user/debug";
+                                    pushurl = serviceurl + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user/debug";
                                 }
                                 else
                                 {
-                                    pushurl = "https://api.syncplatform.example/v1/" + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user";
+                                    pushurl = serviceurl + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user";
                                 }
                                 //send validated data to the processor
                                 string Pezyyresults1 = PostRESTData(pushurl, objSync);
@@ -482,11 +490,11 @@ namespace FileInspector
 
                             if (isdebug.ToString() == "1")
                             {
-                                pushurl = "https://api.syncplatform.example/v1/" + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user/assume/debug";
+                                pushurl = serviceurl + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user/assume/debug";
                             }
                             else
                             {
-                                pushurl = "https://api.syncplatform.example/v1/" + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user/assume";
+                                pushurl = serviceurl + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user/assume";
                             }
                             //send validated data to the processor
                             string Pezyyresults1 = PostRESTData(pushurl, objSync);
@@ -548,7 +556,7 @@ namespace FileInspector
                                 System.IO.File.Move(FPath, FArchPath);
                                 //process Sync Assume Batch
                                 WriteLog("Sync processing beginning at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss") + " ");
-                                string pushsyncurl = "https://api.syncplatform.example/v1/org/sync/assume/process";
+                                string pushsyncurl = serviceurl + "org/sync/assume/process";
                                 string objSyncAssume = null;
                                 // orgid and synckey are inserted without JsonString, so a quote in
                                 // either setting breaks this body.
@@ -592,7 +600,7 @@ namespace FileInspector
             string synckey = doc.SelectSingleNode("/root/SyncKey/value").InnerText;
             string foldertoarchive = doc.SelectSingleNode("/root/ArchiveFilePath/value").InnerText;
             var fileName = System.IO.Path.GetFileName(FPath);
-            var httpRequest = (HttpWebRequest)WebRequest.Create("https://api.syncplatform.example/v1/org/" + orgid.ToString()+ "/sync/" + synckey.ToString() + "/upload?name="+fileName);
+            var httpRequest = (HttpWebRequest)WebRequest.Create(serviceurl + "org/" + orgid.ToString()+ "/sync/" + synckey.ToString() + "/upload?name="+fileName);
                 httpRequest.Method = "POST";
             using (Stream requestStream = httpRequest.GetRequestStream())
             using (var fileStream = File.OpenRead(FPath))
