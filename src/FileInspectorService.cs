@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -14,6 +15,7 @@ namespace FileInspector
     public class FileInspectorService : ServiceBase
     {
         private IContainer components;
+        private List<FileSystemWatcher> watchers = new List<FileSystemWatcher>();
 
         public FileInspectorService()
         {
@@ -25,8 +27,7 @@ namespace FileInspector
             Global.WriteLog(string.Format("Service Start @ {0}", (DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss"))));
             try
             {
-                // The watchers are not stored in fields. Nothing here disposes them or turns off
-                // their events when the service stops.
+                // The watchers are kept until the service stops, which disposes them.
                 foreach (string path in Global.DirectoryToWatch())
                 {
                     if (Directory.Exists(path))
@@ -43,12 +44,14 @@ namespace FileInspector
                         fileSystemWatcher.Renamed += new RenamedEventHandler(this.fileSysetmWatcher_Renamed);
                         fileSystemWatcher.Changed += new FileSystemEventHandler(this.fileSysetmWatcher_Changed);
                         fileSystemWatcher.EnableRaisingEvents = true;
+                        this.watchers.Add(fileSystemWatcher);
                     }
                 }
             }
             catch (Exception ex)
             {
                 Global.WriteLog("Error: " + ex.Message);
+                throw;
             }
         }
 
@@ -68,8 +71,8 @@ namespace FileInspector
         }
 
         /// <summary>
-        /// Runs on a watcher thread for each new file. The file may still be in the middle of being
-        /// written, in which case the parser can fail to open it.
+        /// Runs on a watcher thread for each new file. A file that is still being written is processed
+        /// once its writer has released it.
         /// </summary>
         private void fileSysetmWatcher_created(object sender, FileSystemEventArgs e)
         {
@@ -78,6 +81,18 @@ namespace FileInspector
             {
                 try
                 {
+                    while (true)
+                    {
+                        try
+                        {
+                            System.IO.File.Open(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.None).Close();
+                            break;
+                        }
+                        catch (IOException) when (System.IO.File.Exists(e.FullPath))
+                        {
+                            Thread.Sleep(1000);
+                        }
+                    }
                     Global.processCSV(e.FullPath);
                 }
                 catch (Exception ex)
@@ -118,8 +133,8 @@ namespace FileInspector
         {
             try
             {
-                // A file renamed to a matching extension is only logged, not processed. A file
-                // renamed to any other extension is deleted.
+                // A file renamed to a matching extension is processed. A file renamed to any other
+                // extension is deleted.
                 if (!Global.GetFileExtention(e.FullPath))
                 {
                     Thread.Sleep(500);
@@ -127,7 +142,10 @@ namespace FileInspector
                     Global.WriteLog( $"Renaming File {DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss")} Deleted file Name {e.FullPath} ");
                 }
                 else
+                {
                     Global.WriteLog( $"Renaming File {DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss")} New Name  On {e.FullPath} ");
+                    Global.processCSV(e.FullPath);
+                }
             }
             catch (Exception ex)
             {
@@ -138,6 +156,9 @@ namespace FileInspector
         protected override void OnStop()
         {
             Global.WriteLog(string.Format("Service Stop At {0}", (DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss"))));
+            foreach (FileSystemWatcher fileSystemWatcher in this.watchers)
+                fileSystemWatcher.Dispose();
+            this.watchers.Clear();
         }
 
         protected override void Dispose(bool disposing)

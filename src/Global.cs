@@ -128,9 +128,9 @@ namespace FileInspector
         public static bool GetFileExtention(string filePath)
         {
             // GetExtension keeps the leading dot, so the configured values must include it, such
-            // as ".csv". The match is case-sensitive, so ".CSV" does not match ".csv".
+            // as ".csv". The match ignores case, so ".CSV" matches ".csv".
             string fileExtension = Path.GetExtension(filePath);
-            return filter.Contains(fileExtension);
+            return filter.Exists(f => string.Equals(f, fileExtension, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -218,6 +218,8 @@ namespace FileInspector
 
                             //Process each field, assign values from csv
                             string[] fields = bulkImport.ReadFields();
+                            // A short row gets empty fields, which are reported like any other.
+                            Array.Resize(ref fields, Math.Max(fields.Length, 7));
                             string uid = fields[0];
                             string fname = fields[1];
                             string lname = fields[2];
@@ -376,9 +378,11 @@ namespace FileInspector
                             try
                             {
                                 // ArchiveFilePath must end with a separator. If the archive
-                                // already holds a file of the same name, Move throws, and the
-                                // message is logged while the source stays in place.
+                                // already holds a file of the same name, the time is added to
+                                // the new one's name.
                                 FArchPath = foldertoarchive + System.IO.Path.GetFileName(FPath);
+                                if (System.IO.File.Exists(FArchPath))
+                                    FArchPath = foldertoarchive + System.IO.Path.GetFileNameWithoutExtension(FPath) + DateTime.Now.ToString("_yyyyMMddHHmmss") + System.IO.Path.GetExtension(FPath);
                                 System.IO.File.Move(FPath, FArchPath);
                             }
                             catch (Exception ex)
@@ -414,6 +418,7 @@ namespace FileInspector
 
                         //Process each field, assign values from csv
                         string[] fields = bulkImport.ReadFields();
+                        Array.Resize(ref fields, Math.Max(fields.Length, 6));
                         string uid = fields[0];
                         string fname = fields[1];
                         string lname = fields[2];
@@ -553,6 +558,8 @@ namespace FileInspector
                             try
                             {
                                 FArchPath = foldertoarchive + System.IO.Path.GetFileName(FPath);
+                                if (System.IO.File.Exists(FArchPath))
+                                    FArchPath = foldertoarchive + System.IO.Path.GetFileNameWithoutExtension(FPath) + DateTime.Now.ToString("_yyyyMMddHHmmss") + System.IO.Path.GetExtension(FPath);
                                 System.IO.File.Move(FPath, FArchPath);
                                 //process Sync Assume Batch
                                 WriteLog("Sync processing beginning at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss") + " ");
@@ -588,7 +595,7 @@ namespace FileInspector
 
         /// <summary>
         /// Sends the raw file bytes in the body without a content type. The file name goes into the
-        /// query unescaped. Any HTTP error status throws out of GetResponse, so the file is then
+        /// query escaped. Any HTTP error status throws out of GetResponse, so the file is then
         /// not archived.
         /// </summary>
         public static void UploadFileToRemoteLocation(string FPath)
@@ -600,7 +607,7 @@ namespace FileInspector
             string synckey = doc.SelectSingleNode("/root/SyncKey/value").InnerText;
             string foldertoarchive = doc.SelectSingleNode("/root/ArchiveFilePath/value").InnerText;
             var fileName = System.IO.Path.GetFileName(FPath);
-            var httpRequest = (HttpWebRequest)WebRequest.Create(serviceurl + "org/" + orgid.ToString()+ "/sync/" + synckey.ToString() + "/upload?name="+fileName);
+            var httpRequest = (HttpWebRequest)WebRequest.Create(serviceurl + "org/" + orgid.ToString()+ "/sync/" + synckey.ToString() + "/upload?name="+Uri.EscapeDataString(fileName));
                 httpRequest.Method = "POST";
             using (Stream requestStream = httpRequest.GetRequestStream())
             using (var fileStream = File.OpenRead(FPath))
@@ -619,6 +626,8 @@ namespace FileInspector
             // move to archive after we process it
             string FArchPath;
             FArchPath = foldertoarchive + System.IO.Path.GetFileName(FPath);
+            if (System.IO.File.Exists(FArchPath))
+                FArchPath = foldertoarchive + System.IO.Path.GetFileNameWithoutExtension(FPath) + DateTime.Now.ToString("_yyyyMMddHHmmss") + System.IO.Path.GetExtension(FPath);
             System.IO.File.Move(FPath, FArchPath);
             WriteLog("CSV moved to the archive folder at " + DateTime.Now.ToString("dd MMMM yyyy hh: mm:ss"));
 

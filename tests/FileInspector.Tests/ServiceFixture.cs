@@ -11,9 +11,7 @@ namespace FileInspector.Tests
 
     /// <summary>
     /// Writes the tests' setting.xml beside the service's assembly and starts the real service once
-    /// for all tests: Global reads the watched folder and the log folder only on first use, and the
-    /// watchers that OnStart creates are never disposed, so a second OnStart would watch the inbox
-    /// twice.
+    /// for all tests, as Global reads the watched folder and the log folder only on first use.
     /// </summary>
     public class ServiceFixture
     {

@@ -21,6 +21,7 @@ namespace FileInspector.Tests
             Assert.Contains("Service Start @", this.fixture.Log());
             this.fixture.Call("OnStop");
             Assert.Contains("Service Stop At", this.fixture.Log());
+            this.fixture.Call("OnStart", new object[] { new string[0] });
         }
 
         [Fact]

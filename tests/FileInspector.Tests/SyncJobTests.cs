@@ -19,6 +19,7 @@ namespace FileInspector.Tests
             + "u1,Ann,Lee,ann@example.com,555-123-4567,User,A\n"
             + "u2,,Kim,kim@example.com,5551,User,A\n"
             + "u3,Bob,Ray,not-an-email,5552,Admin,A\n"
+            + "u5,Short,Row\n"
             + "u4,Cy,Day,cy@example.com,5553,Admin,U\n";
 
         private readonly ServiceFixture fixture;
@@ -46,8 +47,8 @@ namespace FileInspector.Tests
         private void Sync(string name, string text, params string[] settings)
         {
             this.fixture.WriteSettings(new[] { "ServiceURL", this.url }.Concat(settings).ToArray());
-            this.fixture.Drop(name, text);
-            Assert.True(ServiceFixture.WaitFor(() => File.Exists(this.fixture.Archive + name)), name + " was not archived");
+            string dropped = this.fixture.Drop(name, text);
+            Assert.True(ServiceFixture.WaitFor(() => !File.Exists(dropped) && File.Exists(this.fixture.Archive + name)), name + " was not archived");
         }
 
         [Fact]
@@ -62,6 +63,7 @@ namespace FileInspector.Tests
             Assert.Equal("U", this.Org.Members["cy@example.com"].Delta);
             Assert.Contains(this.Org.Errors, e => e.StartsWith("Parsing Error: The First Name cannot be empty at line number 1."));
             Assert.Contains("ERR003", this.Org.Errors);
+            Assert.Contains(this.Org.Errors, e => e.StartsWith("Parsing Error: The Delta cannot be empty at line number 3."));
             Assert.Contains("Service URL: " + this.url, this.fixture.Log());
         }
 
@@ -69,14 +71,37 @@ namespace FileInspector.Tests
         public void FullListReplacesTheMembers()
         {
             const string header = "UID,FirstName,LastName,Email,Phone,AppRole\n";
-            this.SyncFullList("full-1.csv", header + "u1,Ann,Lee,ann@example.com,5550,User\nu2,Kim,Sun,kim@example.com,5551,Admin\nu3,Cy,Day,cy@example.com,5553,\n");
+            this.SyncFullList("full-1.csv", header + "u1,Ann,Lee,ann@example.com,5550,User\nu2,Kim,Sun,kim@example.com,5551,Admin\nu3,Cy,Day,cy@example.com,5553,\nu9,Short\n");
             Assert.Equal(new[] { "ann@example.com", "kim@example.com" }, this.Org.Members.Keys.OrderBy(k => k));
             Assert.Contains(this.Org.Errors, e => e.StartsWith("Parsing Error: The App Role cannot be empty at line number 2."));
 
-            this.SyncFullList("full-2.csv", header + "u2,Kim,Sun,kim@example.com,5551,Admin\n,Bob,Ray,bob@example.com,5552,User\n");
+            // The archive already holds full-1.csv, so this one is archived under another name.
+            this.SyncFullList("full-1.csv", header + "u2,Kim,Sun,kim@example.com,5551,Admin\n,Bob,Ray,bob@example.com,5552,User\n");
             Assert.Equal(new[] { "bob@example.com", "kim@example.com" }, this.Org.Members.Keys.OrderBy(k => k));
             Assert.Equal("NOT_IN_USE", this.Org.Members["bob@example.com"].UID);
             Assert.Empty(this.Org.Staged);
+        }
+
+        [Fact]
+        public void FilesStillBeingWrittenOrRenamedToCsvAreProcessed()
+        {
+            this.fixture.WriteSettings("ServiceURL", this.url);
+            string copying = Path.Combine(this.fixture.Inbox, "copying.csv");
+            using (StreamWriter writer = new StreamWriter(new FileStream(copying, FileMode.CreateNew, FileAccess.Write, FileShare.Read)))
+            {
+                writer.Write("UID,FirstName,LastName,Email,Phone,AppRole,Delta\n");
+                writer.Flush();
+                Assert.True(ServiceFixture.WaitFor(() => this.fixture.Log().Contains("Converting New File " + copying)));
+                writer.Write("u6,Fay,Po,fay@example.com,5556,User,A\n");
+            }
+            Assert.True(ServiceFixture.WaitFor(() => File.Exists(this.fixture.Archive + "copying.csv")));
+            Assert.True(this.Org.Members.ContainsKey("fay@example.com"));
+
+            // Mono's watcher reports a rename as a deletion and a new file, so the handler is called as
+            // Windows' watcher calls it.
+            File.WriteAllText(Path.Combine(this.fixture.Root, "renamed.csv"), DeltaFile);
+            this.fixture.Call("fileSysetmWatcher_Renamed", this, new RenamedEventArgs(WatcherChangeTypes.Renamed, this.fixture.Root, "renamed.csv", "renamed.tmp"));
+            Assert.True(File.Exists(this.fixture.Archive + "renamed.csv"));
         }
 
         private void SyncFullList(string name, string text)
