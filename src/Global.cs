@@ -377,12 +377,8 @@ namespace FileInspector
                             bulkImport.Close();
                             try
                             {
-                                // ArchiveFilePath must end with a separator. If the archive
-                                // already holds a file of the same name, the time is added to
-                                // the new one's name.
-                                FArchPath = foldertoarchive + System.IO.Path.GetFileName(FPath);
-                                if (System.IO.File.Exists(FArchPath))
-                                    FArchPath = foldertoarchive + System.IO.Path.GetFileNameWithoutExtension(FPath) + DateTime.Now.ToString("_yyyyMMddHHmmss") + System.IO.Path.GetExtension(FPath);
+                                // ArchiveFilePath must end with a separator.
+                                FArchPath = ArchivePath(foldertoarchive, FPath);
                                 System.IO.File.Move(FPath, FArchPath);
                             }
                             catch (Exception ex)
@@ -557,9 +553,7 @@ namespace FileInspector
                             bulkImport.Close();
                             try
                             {
-                                FArchPath = foldertoarchive + System.IO.Path.GetFileName(FPath);
-                                if (System.IO.File.Exists(FArchPath))
-                                    FArchPath = foldertoarchive + System.IO.Path.GetFileNameWithoutExtension(FPath) + DateTime.Now.ToString("_yyyyMMddHHmmss") + System.IO.Path.GetExtension(FPath);
+                                FArchPath = ArchivePath(foldertoarchive, FPath);
                                 System.IO.File.Move(FPath, FArchPath);
                                 //process Sync Assume Batch
                                 WriteLog("Sync processing beginning at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss") + " ");
@@ -594,6 +588,18 @@ namespace FileInspector
             }
 
         /// <summary>
+        /// The file's path in the archive folder. If the archive already holds a file of that
+        /// name, the time is added to the new one's name.
+        /// </summary>
+        private static string ArchivePath(string foldertoarchive, string FPath)
+        {
+            string FArchPath = foldertoarchive + System.IO.Path.GetFileName(FPath);
+            if (System.IO.File.Exists(FArchPath))
+                FArchPath = foldertoarchive + System.IO.Path.GetFileNameWithoutExtension(FPath) + DateTime.Now.ToString("_yyyyMMddHHmmss") + System.IO.Path.GetExtension(FPath);
+            return FArchPath;
+        }
+
+        /// <summary>
         /// Sends the raw file bytes in the body without a content type. The file name goes into the
         /// query escaped. Any HTTP error status throws out of GetResponse, so the file is then
         /// not archived.
@@ -625,9 +631,7 @@ namespace FileInspector
             }
             // move to archive after we process it
             string FArchPath;
-            FArchPath = foldertoarchive + System.IO.Path.GetFileName(FPath);
-            if (System.IO.File.Exists(FArchPath))
-                FArchPath = foldertoarchive + System.IO.Path.GetFileNameWithoutExtension(FPath) + DateTime.Now.ToString("_yyyyMMddHHmmss") + System.IO.Path.GetExtension(FPath);
+            FArchPath = ArchivePath(foldertoarchive, FPath);
             System.IO.File.Move(FPath, FArchPath);
             WriteLog("CSV moved to the archive folder at " + DateTime.Now.ToString("dd MMMM yyyy hh: mm:ss"));
 
