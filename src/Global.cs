@@ -239,9 +239,7 @@ namespace FileInspector
 
                                 //send error to the platform
                                 errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + errStr.ToString() + "\"}}";
-                                string Pezyyresultsd = PostRESTData(errOrgURI, errJson);
-
-                                WriteLog(errStr + Pezyyresultsd);
+                                WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                 h = 1;
                                 errStr = "";
                             }
@@ -251,9 +249,7 @@ namespace FileInspector
 
                                 //send error to the platform
                                 errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + errStr.ToString() + "\"}}";
-                                string Pezyyresults1sd = PostRESTData(errOrgURI, errJson);
-
-                                WriteLog(errStr + Pezyyresults1sd);
+                                WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                 h = 1;
                                 errStr = "";
                             }
@@ -276,9 +272,7 @@ namespace FileInspector
 
                                 //send error to the platform
                                 errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + errStr.ToString() + "\"}}";
-                                string Pezyyresults1fsd = PostRESTData(errOrgURI, errJson);
-
-                                WriteLog(errStr + Pezyyresults1fsd);
+                                WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                 h = 1;
                                 errStr = "";
                             }
@@ -288,9 +282,7 @@ namespace FileInspector
 
                             //send error to the platform
                             errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + errStr.ToString() + "\"}}";
-                            string Pezyyresults1fsdf = PostRESTData(errOrgURI, errJson);
-
-                            WriteLog(errStr + Pezyyresults1fsdf);
+                            WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                             h = 1;
                             errStr = "";
                             }
@@ -316,48 +308,42 @@ namespace FileInspector
                                     pushurl = serviceurl + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user";
                                 }
                                 //send validated data to the processor
-                                string Pezyyresults1 = PostRESTData(pushurl, objSync);
+                                string result = PostRESTData(pushurl, objSync);
                                 // Each ERR code returned by the platform is forwarded to the error
                                 // endpoint as the bare code, with the readable text kept only in
                                 // the log. Any other reply, including an exception message from
                                 // PostRESTData, is neither logged as a result nor reported.
-                                switch (Pezyyresults1)
+                                switch (result)
                                 {
                                     case "ERR001":
                                         errStr = "CSV Line Error [ERR001]. The organization does not exist. Attempted on Line Number " + i.ToString() + " at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss");
-                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + Pezyyresults1.ToString() + "\"}}";
-                                        string Pezysd = PostRESTData(errOrgURI, errJson);
-                                        WriteLog(errStr + Pezysd);
+                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + result + "\"}}";
+                                        WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                         break;
                                     case "ERR002":
                                         errStr = "CSV Line Error [ERR002]. The org key is not valid or not enabled. Attempted on Line Number " + i.ToString() + " at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss");
-                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + Pezyyresults1.ToString() + "\"}}";
-                                        string Pezyddfsd = PostRESTData(errOrgURI, errJson);
-                                        WriteLog(errStr + Pezyddfsd);
+                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + result + "\"}}";
+                                        WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                         break;
                                     case "ERR003":
                                         errStr = "CSV Line Error [ERR003]. The Email Address is not valid. Attempted on Line Number " + i.ToString() + " at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss");
-                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + Pezyyresults1.ToString() + "\"}}";
-                                        string Pezyfsd = PostRESTData(errOrgURI, errJson);
-                                        WriteLog(errStr + Pezyfsd);
+                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + result + "\"}}";
+                                        WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                         break;
                                     case "ERR004":
                                         errStr = "CSV Line Error [ERR004]. Invalid Approle. Attempted on Line Number " + i.ToString() + " at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss");
-                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + Pezyyresults1.ToString() + "\"}}";
-                                        string Pezyffd = PostRESTData(errOrgURI, errJson);
-                                        WriteLog(errStr + Pezyffd);
+                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + result + "\"}}";
+                                        WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                         break;
                                     case "ERR005":
                                         errStr = "CSV Line Error [ERR005]. The User already exists so access to this organization was granted. Attempted on Line Number " + i.ToString() + " at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss");
-                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + Pezyyresults1.ToString() + "\"}}";
-                                        string Pezyssd = PostRESTData(errOrgURI, errJson);
-                                        WriteLog(errStr + Pezyssd);
+                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + result + "\"}}";
+                                        WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                         break;
                                     case "ERR006":
                                         errStr = "CSV Line Error [ERR006]. The User is already a member of this organization. Attempted on Line Number " + i.ToString() + " at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss");
-                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + Pezyyresults1.ToString() + "\"}}";
-                                        string Pezyssdfd = PostRESTData(errOrgURI, errJson);
-                                        WriteLog(errStr + Pezyssdfd);
+                                        errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + result + "\"}}";
+                                        WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                         break;
                                     case "MSG01":
                                         WriteLog("User imported successfully at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss") + " ");
@@ -437,9 +423,7 @@ namespace FileInspector
 
                                 //send error to the platform
                                 errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + errStr.ToString() + "\"}}";
-                                string Pezyyresults = PostRESTData(errOrgURI, errJson);
-                                
-                            WriteLog(errStr + Pezyyresults);
+                                WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                             h = 1;
                             errStr = "";
                         }
@@ -449,9 +433,7 @@ namespace FileInspector
 
                                 //send error to the platform
                                 errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + errStr.ToString() + "\"}}";
-                                string Pezyyresults1 = PostRESTData(errOrgURI, errJson);
-
-                                WriteLog(errStr + Pezyyresults1);
+                                WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                 h = 1;
                                 errStr = "";
                             }
@@ -472,9 +454,7 @@ namespace FileInspector
 
                                 //send error to the platform
                                 errJson = "{\"oSyncUserOrgError\": {\"Error\": \"" + errStr.ToString() + "\"}}";
-                                string Pezyyresults1 = PostRESTData(errOrgURI, errJson);
-
-                                WriteLog(errStr + Pezyyresults1);
+                                WriteLog(errStr + PostRESTData(errOrgURI, errJson));
                                 h = 1;
                                 errStr = "";
                             }
@@ -498,8 +478,8 @@ namespace FileInspector
                                 pushurl = serviceurl + synckey.ToString() + "/org/" + orgid.ToString() + "/sync/user/assume";
                             }
                             //send validated data to the processor
-                            string Pezyyresults1 = PostRESTData(pushurl, objSync);
-                            switch (Pezyyresults1)
+                            string result = PostRESTData(pushurl, objSync);
+                            switch (result)
                             {
                                 case "ERR001":
                                     errStr = "CSV Line Error [ERR001]. The organization does not exist. Attempted on Line Number " + i.ToString() + " at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss");
@@ -566,12 +546,12 @@ namespace FileInspector
 
                                 WriteLog(HideSyncKey(objSyncAssume));
                             //send validated data to the processor
-                            string Punchsyncresults = PostRESTData(pushsyncurl, objSyncAssume);
+                            string syncResult = PostRESTData(pushsyncurl, objSyncAssume);
 
 
 
 
-                            WriteLog("Sync processing finsihed with result [" + Punchsyncresults + "] at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss") + " ");
+                            WriteLog("Sync processing finsihed with result [" + syncResult + "] at " + DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss") + " ");
 
                         }
                             catch (Exception ex)
