@@ -39,10 +39,10 @@ namespace FileInspector
                         // the watched folder would raise another event.
                         fileSystemWatcher.IncludeSubdirectories = true;
                         fileSystemWatcher.NotifyFilter = NotifyFilters.DirectoryName | NotifyFilters.FileName | NotifyFilters.LastWrite;
-                        fileSystemWatcher.Created += new FileSystemEventHandler(this.fileSysetmWatcher_created);
-                        fileSystemWatcher.Deleted += new FileSystemEventHandler(this.fileSysetmWatcher_deleted);
-                        fileSystemWatcher.Renamed += new RenamedEventHandler(this.fileSysetmWatcher_Renamed);
-                        fileSystemWatcher.Changed += new FileSystemEventHandler(this.fileSysetmWatcher_Changed);
+                        fileSystemWatcher.Created += new FileSystemEventHandler(this.fileSystemWatcher_Created);
+                        fileSystemWatcher.Deleted += new FileSystemEventHandler(this.fileSystemWatcher_Deleted);
+                        fileSystemWatcher.Renamed += new RenamedEventHandler(this.fileSystemWatcher_Renamed);
+                        fileSystemWatcher.Changed += new FileSystemEventHandler(this.fileSystemWatcher_Changed);
                         fileSystemWatcher.EnableRaisingEvents = true;
                         this.watchers.Add(fileSystemWatcher);
                     }
@@ -74,7 +74,7 @@ namespace FileInspector
         /// Runs on a watcher thread for each new file. A file that is still being written is processed
         /// once its writer has released it.
         /// </summary>
-        private void fileSysetmWatcher_created(object sender, FileSystemEventArgs e)
+        private void fileSystemWatcher_Created(object sender, FileSystemEventArgs e)
         {
             Global.WriteLog(string.Format("Converting New File {0} at {1}", e.FullPath, (DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss"))));
             if (Global.GetFileExtention(e.FullPath))
@@ -116,12 +116,12 @@ namespace FileInspector
             }
         }
 
-        private void fileSysetmWatcher_deleted(object sender, FileSystemEventArgs e)
+        private void fileSystemWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
             Global.WriteLog("deleted: " + e.FullPath);
         }
 
-        private void fileSysetmWatcher_Changed(object sender, FileSystemEventArgs e)
+        private void fileSystemWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             // Only logs the change. Changes to a file do not cause it to be processed again.
             if (!Global.GetFileExtention(e.FullPath))
@@ -129,7 +129,7 @@ namespace FileInspector
             Global.WriteLog(string.Concat(e.ChangeType, ": ", e.FullPath));
         }
 
-        private void fileSysetmWatcher_Renamed(object sender, RenamedEventArgs e)
+        private void fileSystemWatcher_Renamed(object sender, RenamedEventArgs e)
         {
             try
             {

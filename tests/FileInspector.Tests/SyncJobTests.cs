@@ -100,7 +100,7 @@ namespace FileInspector.Tests
             // Mono's watcher reports a rename as a deletion and a new file, so the handler is called as
             // Windows' watcher calls it.
             File.WriteAllText(Path.Combine(this.fixture.Root, "renamed.csv"), DeltaFile);
-            this.fixture.Call("fileSysetmWatcher_Renamed", this, new RenamedEventArgs(WatcherChangeTypes.Renamed, this.fixture.Root, "renamed.csv", "renamed.tmp"));
+            this.fixture.Call("fileSystemWatcher_Renamed", this, new RenamedEventArgs(WatcherChangeTypes.Renamed, this.fixture.Root, "renamed.csv", "renamed.tmp"));
             Assert.True(File.Exists(this.fixture.Archive + "renamed.csv"));
         }
 
