@@ -77,7 +77,7 @@ namespace FileInspector
         private void fileSystemWatcher_Created(object sender, FileSystemEventArgs e)
         {
             Global.WriteLog(string.Format("Converting New File {0} at {1}", e.FullPath, (DateTime.Now.ToString("dd MMMM yyyy hh:mm:ss"))));
-            if (Global.GetFileExtention(e.FullPath))
+            if (Global.HasConfiguredExtension(e.FullPath))
             {
                 try
                 {
@@ -124,7 +124,7 @@ namespace FileInspector
         private void fileSystemWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             // Only logs the change. Changes to a file do not cause it to be processed again.
-            if (!Global.GetFileExtention(e.FullPath))
+            if (!Global.HasConfiguredExtension(e.FullPath))
                 return;
             Global.WriteLog(string.Concat(e.ChangeType, ": ", e.FullPath));
         }
@@ -135,7 +135,7 @@ namespace FileInspector
             {
                 // A file renamed to a matching extension is processed. A file renamed to any other
                 // extension is deleted.
-                if (!Global.GetFileExtention(e.FullPath))
+                if (!Global.HasConfiguredExtension(e.FullPath))
                 {
                     Thread.Sleep(500);
                     System.IO.File.Delete(e.FullPath);

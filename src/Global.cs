@@ -122,10 +122,10 @@ namespace FileInspector
         }
 
         /// <summary>
-        /// Check File Extention
+        /// Checks whether the file has one of the configured extensions.
         /// </summary>
         /// <param name="filePath"></param>
-        public static bool GetFileExtention(string filePath)
+        public static bool HasConfiguredExtension(string filePath)
         {
             // GetExtension keeps the leading dot, so the configured values must include it, such
             // as ".csv". The match ignores case, so ".CSV" matches ".csv".
