@@ -56,7 +56,7 @@ namespace FileInspector
         }
 
         /// <summary>
-        /// Not called by the code shown.
+        /// Not called anywhere.
         /// </summary>
         private void checkPerformance()
         {

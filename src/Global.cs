@@ -134,7 +134,7 @@ namespace FileInspector
         }
 
         /// <summary>
-        /// Serach Folder To watch
+        /// Lists the folders to watch
         /// </summary>
         /// <returns>Folder List</returns>
         public static List<string> DirectoryToWatch()
@@ -682,7 +682,7 @@ namespace FileInspector
         }
 
         /// <summary>
-        /// Not called by the code shown. Unlike PostRESTData, failures here throw.
+        /// Not called anywhere. Unlike PostRESTData, failures here throw.
         /// </summary>
         public static string GetRESTData(string uri)
         {
