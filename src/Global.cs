@@ -134,7 +134,7 @@ namespace FileInspector
         }
 
         /// <summary>
-        /// Lists the folders to watch
+        /// Lists the folders to watch.
         /// </summary>
         /// <returns>Folder List</returns>
         public static List<string> DirectoryToWatch()
